@@ -22,11 +22,11 @@ public partial class LaunchConfirmationDialog : Window
     public LaunchConfirmationDialog(LaunchConfirmationRequest request) : this()
     {
         // A blank or whitespace title falls back to "Your next match".
-        FindControl<TextBlock>("ContestText")!.Text =
+        this.FindControl<TextBlock>("ContestText")!.Text =
             string.IsNullOrWhiteSpace(request.ContestTitle)
                 ? "Your next match"
                 : request.ContestTitle;
-        FindControl<TextBlock>("ServerText")!.Text =
+        this.FindControl<TextBlock>("ServerText")!.Text =
             $"{request.Assignment.IpAddress}:{request.Assignment.GamePort}";
     }
 
@@ -69,14 +69,14 @@ public partial class LaunchConfirmationDialog : Window
     {
         AvaloniaXamlLoader.Load(this);
 
-        _launchButton = FindControl<Button>("LaunchButton")!;
+        _launchButton = this.FindControl<Button>("LaunchButton")!;
         _launchButton.Click += (_, _) =>
         {
             Confirmed = true;
             Close();
         };
 
-        FindControl<Button>("NotNowButton")!.Click += (_, _) => Close();
-        FindControl<Button>("CloseButton")!.Click += (_, _) => Close();
+        this.FindControl<Button>("NotNowButton")!.Click += (_, _) => Close();
+        this.FindControl<Button>("CloseButton")!.Click += (_, _) => Close();
     }
 }

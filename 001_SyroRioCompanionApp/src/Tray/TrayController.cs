@@ -339,8 +339,8 @@ public sealed class TrayController
 
     private static string StatusText(CompanionStatus status) => status switch
     {
-        CompanionStatus.Unpaired => "Not paired — open Pair this device…",
-        CompanionStatus.Pairing => "Connecting…",
+        CompanionStatus.NotPaired => "Not paired — open Pair this device…",
+        CompanionStatus.Connecting => "Connecting…",
         CompanionStatus.Connected => "Connected — waiting for your match",
         CompanionStatus.Reconnecting => "Reconnecting…",
         CompanionStatus.Disconnected => "Disconnected",
