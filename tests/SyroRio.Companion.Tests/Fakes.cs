@@ -19,10 +19,15 @@ internal static class Jwt
 internal sealed class FakePairing : IPairingClient
 {
     public DeviceCredential? Redeemed;
+    public string? Code;
     public TokenRefreshResult Refresh = new(TokenRefreshStatus.Failed);
     public int RefreshCalls;
 
-    public Task<DeviceCredential> RedeemAsync(string code, CancellationToken cancellationToken = default) => Task.FromResult(Redeemed!);
+    public Task<DeviceCredential> RedeemAsync(string code, CancellationToken cancellationToken = default)
+    {
+        Code = code;
+        return Task.FromResult(Redeemed!);
+    }
 
     public Task<TokenRefreshResult> RefreshAsync(string refreshToken, CancellationToken cancellationToken = default)
     {
