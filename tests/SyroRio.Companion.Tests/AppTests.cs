@@ -52,7 +52,7 @@ public class AppTests
             new FakeContests(), new FakeConfirmation(), new FakeLauncher(), new FakeReporter(), new MemoryPreferences(),
             NullLogger<CompanionService>.Instance);
         var tray = new TrayController(companion, new WindowsAutoStartManager(), new NoRegistrar(), new Environment(),
-            Options.Create(new CompanionOptions()), NullLogger<TrayController>.Instance);
+            Options.Create(new CompanionOptions { WebsiteUrl = "https://syrorio.test/" }), NullLogger<TrayController>.Instance);
         tray.Initialize();
         await companion.StartAsync(CancellationToken.None);
         await companion.ExecuteTask!;
@@ -99,6 +99,48 @@ public class AppTests
         await Task.Delay(100);
         Assert.Equal(dialogs, Opened.Count);
         Assert.Equal("WRONG", pairing.Code);
+    }
+
+    [AvaloniaFact]
+    public async Task Open_links_and_items_open_the_pair_page_while_unpaired_and_the_website()
+    {
+        var (tray, _, _, dir) = await TrayAsync();
+        using var _d = dir;
+        var log = Path.Combine(dir.Path, "opened.log");
+        var handler = Path.Combine(dir.Path, "xdg-open");
+        File.WriteAllText(handler, $"#!/bin/sh\necho \"$1\" >> '{log}'\n");
+        File.SetUnixFileMode(handler, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var path = System.Environment.GetEnvironmentVariable("PATH");
+        System.Environment.SetEnvironmentVariable("PATH", dir.Path + ":" + path);
+        try
+        {
+            tray.HandleDeepLink("syrorio://open");
+            await CompanionServiceTests.WaitUntil(() => File.Exists(log));
+            Click("Open SyroRio");
+            await CompanionServiceTests.WaitUntil(() => File.ReadAllLines(log).Length == 2);
+        }
+        finally
+        {
+            System.Environment.SetEnvironmentVariable("PATH", path);
+        }
+        Assert.Equal(["https://syrorio.test/pair", "https://syrorio.test/"], File.ReadAllLines(log));
+        Assert.Equal(OperatingSystem.IsWindows(), Item("Start on login").IsEnabled);
+    }
+
+    [Fact]
+    public void A_second_launch_forwards_its_link_to_the_first()
+    {
+        var name = "SyroRioTest" + Guid.NewGuid().ToString("N");
+        using var first = new SingleInstance(name);
+        using var second = new SingleInstance(name);
+        var received = new TaskCompletionSource<string>();
+        Assert.True(first.TryAcquire());
+        first.StartServer(received.SetResult);
+
+        Assert.False(second.TryAcquire());
+        second.SendToPrimary("syrorio://pair/CODE");
+        Assert.True(received.Task.Wait(TimeSpan.FromSeconds(5)));
+        Assert.Equal("syrorio://pair/CODE", received.Task.Result);
     }
 
     [AvaloniaTheory]

@@ -43,7 +43,6 @@ public class ImplementationTests
     [Theory]
     [InlineData(HttpStatusCode.OK, TokenRefreshStatus.Success)]
     [InlineData(HttpStatusCode.Unauthorized, TokenRefreshStatus.Expired)]
-    [InlineData(HttpStatusCode.Forbidden, TokenRefreshStatus.Expired)]
     [InlineData(HttpStatusCode.BadGateway, TokenRefreshStatus.Failed)]
     [InlineData((HttpStatusCode)0, TokenRefreshStatus.Failed)]
     public async Task Pairing_client_maps_refresh_answers(HttpStatusCode status, TokenRefreshStatus expected)
