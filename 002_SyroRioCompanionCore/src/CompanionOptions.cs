@@ -11,6 +11,9 @@ public sealed class CompanionOptions
 
     public string ApiBaseUrl { get; set; } = string.Empty;
 
+    /// <summary>ApiBaseUrl with one trailing slash, so relative paths resolve beneath it.</summary>
+    public Uri ApiBaseAddress => new(ApiBaseUrl.TrimEnd('/') + "/");
+
     public string WebsiteUrl { get; set; } = string.Empty;
 
     /// <summary>Empty turns auto-update off.</summary>

@@ -54,9 +54,6 @@ public static class ServiceCollectionExtensions
         return services;
     }
 
-    private static void ConfigureApi(IServiceProvider services, HttpClient http)
-    {
-        var options = services.GetRequiredService<IOptions<CompanionOptions>>().Value;
-        http.BaseAddress = new Uri(options.ApiBaseUrl.TrimEnd('/') + "/");
-    }
+    private static void ConfigureApi(IServiceProvider services, HttpClient http) =>
+        http.BaseAddress = services.GetRequiredService<IOptions<CompanionOptions>>().Value.ApiBaseAddress;
 }

@@ -22,7 +22,7 @@ public sealed class SteamGameLauncher : IGameLauncher
         _logger = logger;
     }
 
-    public static string LaunchUri(ServerAssignment assignment) =>
+    private static string LaunchUri(ServerAssignment assignment) =>
         $"steam://run/{CounterStrike2AppId}//+connect%20{assignment.IpAddress}:{assignment.GamePort}";
 
     public Task<LaunchOutcome> LaunchAsync(ServerAssignment assignment, CancellationToken cancellationToken = default)

@@ -19,7 +19,7 @@ public sealed class SignalRLiveContestClient : ILiveContestClient
     public SignalRLiveContestClient(IOptions<CompanionOptions> options, ICredentialProvider credentials, ILogger<SignalRLiveContestClient> logger)
     {
         _logger = logger;
-        var hub = new Uri(new Uri(options.Value.ApiBaseUrl.TrimEnd('/') + "/"), "hubs/companion");
+        var hub = new Uri(options.Value.ApiBaseAddress, "hubs/companion");
         _connection = new HubConnectionBuilder()
             .WithUrl(hub, o => o.AccessTokenProvider = async () => await credentials.GetAccessTokenAsync())
             .WithAutomaticReconnect()
