@@ -47,8 +47,7 @@ public class AppTests
         var dir = new TempDir();
         var pairing = new FakePairing();
         var live = new FakeLive();
-        var store = new FileTokenStore(dir.Path, new PlainSecretProtector(), NullLogger<FileTokenStore>.Instance);
-        var companion = new CompanionService(new CredentialProvider(store, pairing, NullLogger<CredentialProvider>.Instance), live,
+        var companion = new CompanionService(dir.Credentials(pairing), live,
             new FakeContests(), new FakeConfirmation(), new FakeLauncher(), new FakeReporter(), new MemoryPreferences(),
             NullLogger<CompanionService>.Instance);
         var tray = new TrayController(companion, new WindowsAutoStartManager(), new NoRegistrar(), new Environment(),

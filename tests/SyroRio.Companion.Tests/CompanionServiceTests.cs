@@ -25,9 +25,7 @@ public class CompanionServiceTests : IDisposable
 
     public CompanionServiceTests()
     {
-        var store = new FileTokenStore(_dir.Path, new PlainSecretProtector(), NullLogger<FileTokenStore>.Instance);
-        var credentials = new CredentialProvider(store, _pairing, NullLogger<CredentialProvider>.Instance);
-        Service = new CompanionService(credentials, _live, _contests, _confirmation, _launcher, _reporter, _preferences,
+        Service = new CompanionService(_dir.Credentials(_pairing), _live, _contests, _confirmation, _launcher, _reporter, _preferences,
             NullLogger<CompanionService>.Instance);
         Service.Warning += _warnings.Add;
         Service.GameLaunching += _launches.Add;

@@ -1,4 +1,3 @@
-using Microsoft.Extensions.Logging.Abstractions;
 using SyroRio.Companion.Core.Pairing;
 
 namespace SyroRio.Companion.Tests;
@@ -10,9 +9,9 @@ public class CredentialProviderTests : IDisposable
 
     public void Dispose() => _dir.Dispose();
 
-    private FileTokenStore Store() => new(_dir.Path, new PlainSecretProtector(), NullLogger<FileTokenStore>.Instance);
+    private FileTokenStore Store() => _dir.Store();
 
-    private CredentialProvider Provider() => new(Store(), _pairing, NullLogger<CredentialProvider>.Instance);
+    private CredentialProvider Provider() => _dir.Credentials(_pairing);
 
     private static DeviceCredential Credential(TimeSpan expiresIn, string? refresh = "r1") =>
         new() { Token = Jwt.Expiring(DateTimeOffset.UtcNow + expiresIn), RefreshToken = refresh };

@@ -1,4 +1,5 @@
 using System.Text;
+using Microsoft.Extensions.Logging.Abstractions;
 using SyroRio.Companion.Core;
 using SyroRio.Companion.Core.Contracts;
 using SyroRio.Companion.Core.Discovery;
@@ -125,6 +126,11 @@ internal sealed class FixedTime(DateTimeOffset now) : TimeProvider
 internal sealed class TempDir : IDisposable
 {
     public string Path { get; } = Directory.CreateTempSubdirectory("syrorio-test").FullName;
+
+    /// <summary>The credential store and provider as the program joins them, over this folder.</summary>
+    public FileTokenStore Store() => new(Path, new PlainSecretProtector(), NullLogger<FileTokenStore>.Instance);
+
+    public CredentialProvider Credentials(IPairingClient pairing) => new(Store(), pairing, NullLogger<CredentialProvider>.Instance);
 
     public void Dispose() => Directory.Delete(Path, recursive: true);
 }

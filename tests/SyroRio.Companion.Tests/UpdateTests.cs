@@ -18,10 +18,8 @@ public class UpdateTests : IDisposable
 
     public UpdateTests()
     {
-        var store = new FileTokenStore(_dir.Path, new PlainSecretProtector(), NullLogger<FileTokenStore>.Instance);
-        store.SaveAsync(new DeviceCredential { Token = "opaque" }).Wait();
-        var credentials = new CredentialProvider(store, new FakePairing(), NullLogger<CredentialProvider>.Instance);
-        _service = new CompanionService(credentials, _live, _contests, new FakeConfirmation(), _launcher, new FakeReporter(),
+        _dir.Store().SaveAsync(new DeviceCredential { Token = "opaque" }).Wait();
+        _service = new CompanionService(_dir.Credentials(new FakePairing()), _live, _contests, new FakeConfirmation(), _launcher, new FakeReporter(),
             new MemoryPreferences(), NullLogger<CompanionService>.Instance);
         _applier = new StagedUpdateApplier(new UpdateRestartGate(_service, _time), NullLogger<StagedUpdateApplier>.Instance);
     }
