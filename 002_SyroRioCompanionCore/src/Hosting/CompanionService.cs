@@ -70,11 +70,14 @@ public sealed class CompanionService : BackgroundService
 
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
-        _credentials.PairingChanged += OnPairingChanged;
         _live.StatusChanged += OnLiveStatusChanged;
         _live.ServerAssigned += HandleAssignmentAsync;
 
+        // The start's own report is forwarded here: through OnPairingChanged an unpaired start would
+        // stop the hub and report NotPaired from the thread pool, late enough to undo a quick pairing.
         await _credentials.InitializeAsync(stoppingToken);
+        _credentials.PairingChanged += OnPairingChanged;
+        PairingChanged?.Invoke(IsPaired);
         if (IsPaired)
         {
             await ConnectAsync(stoppingToken);
