@@ -101,6 +101,7 @@ public sealed class TrayController
         // handled.
         Dispatcher.UIThread.Post(async () =>
         {
+            PairingDialog? dialog = null;
             try
             {
                 switch (parsed.Kind)
@@ -111,7 +112,7 @@ public sealed class TrayController
                     // A Pair or Join link with an empty value falls through to the default branch
                     // and is ignored.
                     case CompanionUriKind.Pair when !string.IsNullOrWhiteSpace(parsed.Value):
-                        var dialog = ShowPairingDialog();
+                        dialog = ShowPairingDialog();
                         // The dialog is shown before pairing starts and may be null if it failed
                         // to open, so the result still reaches the status header.
                         var paired = await _companion.PairAsync(parsed.Value!);
@@ -133,6 +134,8 @@ public sealed class TrayController
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Deep-link handling failed for {Kind} link.", parsed.Kind);
+                // A pairing that threw still ends its open dialog rather than leaving it waiting.
+                dialog?.Complete(false, "That link didn't work — try pairing again from the website.");
                 SetHeader("Pairing failed — try again.");
             }
         });
