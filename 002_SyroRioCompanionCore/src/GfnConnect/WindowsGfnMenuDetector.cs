@@ -76,7 +76,7 @@ public sealed class WindowsGfnMenuDetector : IGfnMenuDetector
     [
         new("EN", ["INVENTORY", "LOADOUT", "PLAY", "STORE", "NEWS"]),
         new("DE", ["INVENTAR", "AUSRUSTUNG", "SPIELEN", "SHOP", "NEUIGKEITEN"]),
-        new("PL", ["EKWPUNEK", "WPOSAZENE", "GRAJ", "SKLEP", "AKTUALNOSC"]),
+        new("PL", ["EKWIPUNEK", "WYPOSAZENIE", "GRAJ", "SKLEP", "AKTUALNOSCI"]),
         new("NL", ["INVENTARIS", "UITRUSTING", "SPELEN", "WINKEL", "NIEUWS"]),
         new("PT", ["INVENTARIO", "EQUIPAMENTO", "JOGAR", "LOJA", "NOTICIAS"]),
     ];
