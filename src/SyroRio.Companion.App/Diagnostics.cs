@@ -51,7 +51,7 @@ internal static class Diagnostics
         }
     }
 
-    public static void Write(Exception ex, string source)
+    public static void Write(Exception? ex, string source)
     {
         try
         {

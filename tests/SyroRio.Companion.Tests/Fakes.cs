@@ -24,10 +24,10 @@ internal sealed class FakePairing : IPairingClient
     public TokenRefreshResult Refresh = new(TokenRefreshStatus.Failed);
     public int RefreshCalls;
 
-    public Task<DeviceCredential> RedeemAsync(string code, CancellationToken cancellationToken = default)
+    public Task<DeviceCredential?> RedeemAsync(string code, CancellationToken cancellationToken = default)
     {
         Code = code;
-        return Task.FromResult(Redeemed!);
+        return Task.FromResult(Redeemed);
     }
 
     public Task<TokenRefreshResult> RefreshAsync(string refreshToken, CancellationToken cancellationToken = default)

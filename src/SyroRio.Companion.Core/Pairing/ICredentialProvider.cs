@@ -24,7 +24,7 @@ public interface ICredentialProvider
     /// Must be called before every API request — tokens may have been refreshed since
     /// the last call.
     /// </summary>
-    Task<string> GetAccessTokenAsync();
+    Task<string?> GetAccessTokenAsync();
 
     /// <summary>Redeems a pairing code; on success persists the credential and raises <see cref="PairingChanged"/>(true).</summary>
     Task<bool> PairWithCodeAsync(string code, CancellationToken cancellationToken = default);

@@ -5,6 +5,6 @@ namespace SyroRio.Companion.Core.Pairing;
 /// </summary>
 public interface IPairingClient
 {
-    Task<DeviceCredential> RedeemAsync(string code, CancellationToken cancellationToken = default);
+    Task<DeviceCredential?> RedeemAsync(string code, CancellationToken cancellationToken = default);
     Task<TokenRefreshResult> RefreshAsync(string refreshToken, CancellationToken cancellationToken = default);
 }

@@ -9,7 +9,7 @@ public interface ISecretProtector
     string Protect(string plaintext);
 
     /// <summary>Decrypts a blob previously produced by <see cref="Protect"/>.</summary>
-    string Unprotect(string protectedBlob);
+    string? Unprotect(string protectedBlob);
 
     /// <summary>False when OS-backed protection is unavailable.</summary>
     bool IsOsBacked { get; }

@@ -6,7 +6,7 @@ namespace SyroRio.Companion.Core.Pairing;
 public interface ITokenStore
 {
     /// <summary>Returns <c>null</c> when no credential has been persisted.</summary>
-    Task<DeviceCredential> LoadAsync(CancellationToken cancellationToken = default);
+    Task<DeviceCredential?> LoadAsync(CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Write only through ICredentialProvider, otherwise PairingChanged never fires.
