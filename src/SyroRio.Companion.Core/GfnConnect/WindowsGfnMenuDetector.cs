@@ -114,9 +114,9 @@ public sealed class WindowsGfnMenuDetector : IGfnMenuDetector
             // background thread, never the caller's.
             model = OnlineFullModels.EnglishV3.DownloadAsync().GetAwaiter().GetResult();
         }
-        catch (Exception exn)
+        catch (Exception ex)
         {
-            _logger.LogWarning(exn,
+            _logger.LogWarning(ex,
                 "GFN menu detector: failed to load OCR model; auto-detection unavailable this session.");
             // Returning here means MenuDetected never fires for this Start; the thread ends, so a
             // later Start may try again.
@@ -132,47 +132,47 @@ public sealed class WindowsGfnMenuDetector : IGfnMenuDetector
 
         try
         {
-        _logger.LogInformation("GFN menu detector: watching for CS2's main menu.");
+            _logger.LogInformation("GFN menu detector: watching for CS2's main menu.");
 
-        // Consecutive qualifying frames per language, indexed like Languages.
-        var streaks = new int[Languages.Length];
+            // Consecutive qualifying frames per language, indexed like Languages.
+            var streaks = new int[Languages.Length];
 
-        // The deadline is measured from when the model is ready, so download time does not use up
-        // the 5 minutes.
-        var giveUpAt = DateTime.UtcNow + GiveUpAfter;
+            // The deadline is measured from when the model is ready, so download time does not use up
+            // the 5 minutes.
+            var giveUpAt = DateTime.UtcNow + GiveUpAfter;
 
-        while (!cancellationToken.IsCancellationRequested)
-        {
-            if (DateTime.UtcNow >= giveUpAt)
+            while (!cancellationToken.IsCancellationRequested)
             {
-                _logger.LogInformation("GFN menu detector: gave up after {Timeout} without detecting the menu.",
-                    GiveUpAfter);
-                break;
-            }
-
-            try
-            {
-                var detected = RunOneFrame(engine, streaks);
-                if (detected is not null)
+                if (DateTime.UtcNow >= giveUpAt)
                 {
-                    _logger.LogInformation("GFN menu detected ({Language}).", detected);
-                    // Handlers run on the detector thread; an exception from one lands in the
-                    // catch below, and the loop then keeps polling.
-                    MenuDetected?.Invoke();
+                    _logger.LogInformation("GFN menu detector: gave up after {Timeout} without detecting the menu.",
+                        GiveUpAfter);
                     break;
                 }
-            }
-            catch (Exception exn)
-            {
-                //A frame failing (window closed mid-capture, GDI hiccup) is routine; the next one is fine.
-                _logger.LogDebug(exn, "GFN menu detector: frame failed.");
-                // A failed frame breaks consecutiveness, so no streak survives across it.
-                Array.Clear(streaks);
-            }
 
-            // WaitOne returns early on cancellation; the while condition then ends the loop.
-            cancellationToken.WaitHandle.WaitOne(PollInterval);
-        }
+                try
+                {
+                    var detected = RunOneFrame(engine, streaks);
+                    if (detected is not null)
+                    {
+                        _logger.LogInformation("GFN menu detected ({Language}).", detected);
+                        // Handlers run on the detector thread; an exception from one lands in the
+                        // catch below, and the loop then keeps polling.
+                        MenuDetected?.Invoke();
+                        break;
+                    }
+                }
+                catch (Exception ex)
+                {
+                    // A frame failing (window closed mid-capture, GDI hiccup) is routine; the next one is fine.
+                    _logger.LogDebug(ex, "GFN menu detector: frame failed.");
+                    // A failed frame breaks consecutiveness, so no streak survives across it.
+                    Array.Clear(streaks);
+                }
+
+                // WaitOne returns early on cancellation; the while condition then ends the loop.
+                cancellationToken.WaitHandle.WaitOne(PollInterval);
+            }
         }
         finally
         {
