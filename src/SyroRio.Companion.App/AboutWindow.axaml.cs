@@ -51,12 +51,9 @@ public partial class AboutWindow : Window
     private void InitializeComponent()
     {
         AvaloniaXamlLoader.Load(this);
-        var close = this.FindControl<Button>("CloseButton")!;
-        close.Click += (_, _) => Close();
-        var done = this.FindControl<Button>("DoneButton")!;
-        done.Click += (_, _) => Close();
-        var location = this.FindControl<TextBlock>("LocationText")!;
-        location.Text = OperatingSystem.IsMacOS()
+        this.FindControl<Button>("CloseButton")!.Click += (_, _) => Close();
+        this.FindControl<Button>("DoneButton")!.Click += (_, _) => Close();
+        this.FindControl<TextBlock>("LocationText")!.Text = OperatingSystem.IsMacOS()
             ? "Find launcher preferences and pairing controls in the menu bar."
             : "Find launcher preferences and pairing controls in the system tray.";
     }

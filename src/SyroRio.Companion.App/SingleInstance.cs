@@ -22,7 +22,7 @@ public sealed class SingleInstance : IDisposable
     public SingleInstance(string name)
     {
         _mutexName = $@"Global\{name}.Mutex";
-        _pipeName  =        $"{name}.Pipe";
+        _pipeName = $"{name}.Pipe";
     }
 
     public bool TryAcquire()
@@ -36,7 +36,7 @@ public sealed class SingleInstance : IDisposable
     /// <summary>Start the pipe server; the callback receives argv strings from the second launch.</summary>
     public void StartServer(Action<string> onMessage)
     {
-        _serverCts  = new CancellationTokenSource();
+        _serverCts = new CancellationTokenSource();
         // Fire-and-forget; the loop ends only when it is cancelled or the server is disposed.
         _ = ListenLoopAsync(onMessage, _serverCts.Token);
     }
